@@ -52,11 +52,11 @@ public sealed class AppSettings
     /// </summary>
     public bool Mixed { get; set; } = true;
     public bool Separate { get; set; }
-    public OutputFormat Format { get; set; } = OutputFormat.Wav;
+    public OutputFormat Format { get; set; } = OutputFormat.Wav16;
     public MicChannelMode MicChannels { get; set; }
 
     public bool SplitEnabled { get; set; }
-    public SplitMode SplitMode { get; set; } = SplitMode.Time;
+    public SplitMode SplitMode { get; set; } = SplitMode.ByTime;
     public int SplitMinutes { get; set; } = 60;
     public double SplitSize { get; set; } = 2;
     public bool SplitSizeInGb { get; set; } = true;

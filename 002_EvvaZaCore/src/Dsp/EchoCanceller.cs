@@ -95,6 +95,45 @@ public sealed class EchoCanceller
     }
 
     /// <summary>
+    /// Processes the mic in place, exactly <see cref="Latency"/> frames late whether enabled or not.
+    /// The mic (mono sum) goes through the pre-delay, so echo up to 20 ms ahead of the reference
+    /// can still be modelled, then block assembly, the adaptive filter and the residual
+    /// suppressor; the bypass keeps the original stereo on the same delay, and a change of
+    /// Enabled crossfades between the two.
+    /// </summary>
+    public void Process(Span<float> mic, Span<float> reference, int frames)
+    {
+        float target = Enabled ? 1f : 0f;
+        for (int i = 0; i < frames; i++)
+        {
+            float d = 0.5f * (mic[i * 2] + mic[i * 2 + 1]);
+            float x = 0.5f * (reference[i * 2] + reference[i * 2 + 1]);
+
+            float delayed = _preDelay[_prePos];
+            _preDelay[_prePos] = d;
+            if (++_prePos == PreDelay) _prePos = 0;
+
+            // Block assembly: what comes out is the previous block's result, one block late.
+            _dBlock[_blockFill] = delayed;
+            _xBlock[_blockFill] = x;
+            float e = _blockOutE[_blockFill], y = _blockOutY[_blockFill];
+            if (++_blockFill == N)
+            {
+                _blockFill = 0;
+                // The filter keeps running until a fade-out has finished.
+                _adapting = Enabled || _mix > 0f;
+                FilterBlock(_adapting);
+            }
+            float processed = Residual(e, y, _adapting);
+
+            _bypass.Process(mic.Slice(i * 2, 2), 1);
+            _mix = target > _mix ? MathF.Min(target, _mix + 1f / CrossfadeFrames) : MathF.Max(target, _mix - 1f / CrossfadeFrames);
+            mic[i * 2] += (processed - mic[i * 2]) * _mix;
+            mic[i * 2 + 1] += (processed - mic[i * 2 + 1]) * _mix;
+        }
+    }
+
+    /// <summary>
     /// Zeroes the taps, the reference spectra and the reference power estimate. Used on divergence.
     /// </summary>
     private void Reset()
@@ -229,7 +268,7 @@ public sealed class EchoCanceller
     private float Residual(float e, float y, bool enabled)
     {
         _rInE[_rRover] = e; _rInY[_rRover] = y;
-        // Output lags input by RN − RHop = 384 samples.
+        // Reads the hop committed by the previous frame: output lags input by RN = 512 samples.
         float outE = _rOut[_rRover - (RN - RHop)];
         if (++_rRover == RN)
         {

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using NAudio.Lame;
+using EvvaZa.Core.Audio;
 using NAudio.Wave;
 
 namespace EvvaZa.Core.Output;
@@ -41,7 +42,7 @@ public sealed class Mp3TrackWriter : ITrackWriter
         _fs = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, 64 * 1024);
         try
         {
-            var format2 = WaveFormat.CreateIeeeFloatWaveFormat(AudioFormat.SampleRate, channels);
+            var format2 = WaveFormat.CreateIeeeFloatWaveFormat(AudioClock.SampleRate, channels);
             _lame = new LameMP3FileWriter(_fs, format2, config);
         }
         catch

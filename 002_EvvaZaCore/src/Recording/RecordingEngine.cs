@@ -17,7 +17,7 @@ public sealed class RecordingEngine : IDisposable
     /// The read position lags the clock by this many frames, which gives capture time to fill the
     /// track buffers.
     /// </summary>
-    private const int LatencyFrames = LatencyMs * AudioFormat.SampleRate / 1000;
+    private const int LatencyFrames = LatencyMs * AudioClock.SampleRate / 1000;
 
     private readonly CaptureSource _sysCapture, _micCapture;
     private readonly DeviceWatcher _watcher;
@@ -263,7 +263,7 @@ public sealed class RecordingEngine : IDisposable
     private static void CheckDiskSpace(Session s)
     {
         // Counts written frames, so paused time does not bring the next check sooner.
-        if (s.Frames - s.LastSpaceCheck < AudioFormat.SampleRate * 5) return; // раз в 5 секунд
+        if (s.Frames - s.LastSpaceCheck < AudioClock.SampleRate * 5) return; // раз в 5 секунд
         s.LastSpaceCheck = s.Frames;
         var root = Path.GetPathRoot(Path.GetFullPath(s.Options.Folder));
         if (root == null || new DriveInfo(root).AvailableFreeSpace >= MinFreeBytes) return;
@@ -307,7 +307,7 @@ public sealed class RecordingEngine : IDisposable
             Options = options;
             _micChannels = micChannels;
             _partFramesLimit = options.Split == SplitMode.ByTime
-                ? Math.Max(AudioFormat.SampleRate, (long)(options.SplitEvery.TotalSeconds * AudioFormat.SampleRate))
+                ? Math.Max(AudioClock.SampleRate, (long)(options.SplitEvery.TotalSeconds * AudioClock.SampleRate))
                 : long.MaxValue;
             // у WAV размер ограничен форматом, даже если запись не делится по размеру
             long limit = options.Split == SplitMode.BySize ? Math.Max(256 * 1024, options.SplitSizeBytes) : long.MaxValue;
@@ -332,10 +332,10 @@ public sealed class RecordingEngine : IDisposable
                 // here.
                 int i = 0;
                 if (o.Mixed)
-                    _mix = o.Format.CreateWriter(paths[i++], AudioFormat.StereoChannels);
+                    _mix = o.Format.CreateWriter(paths[i++], AudioClock.Channels);
                 if (o.Separate)
                 {
-                    _sys = o.Format.CreateWriter(paths[i++], AudioFormat.StereoChannels);
+                    _sys = o.Format.CreateWriter(paths[i++], AudioClock.Channels);
                     _mic = o.Format.CreateWriter(paths[i++], _micChannels);
                 }
             }

@@ -1,0 +1,3 @@
+namespace EvvaZa.Core.Recording;
+
+public enum SplitMode { None, ByTime, BySize }

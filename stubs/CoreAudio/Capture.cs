@@ -1,0 +1,82 @@
+// Stand-in for WASAPI capture (NAudio.Wasapi's WasapiCapture / WasapiLoopbackCapture), used off
+// Windows: capturing a device delivers its WAV file's samples in real time, in the file's own
+// format, then silence. A muted microphone delivers silence.
+using System.Diagnostics;
+using NAudio.Wave;
+
+namespace NAudio.CoreAudioApi
+{
+    public class WasapiCapture : IWaveIn
+    {
+        private readonly MMDevice _device;
+        private Thread? _thread;
+        private volatile bool _stop;
+
+        public WasapiCapture(MMDevice captureDevice)
+        {
+            _device = captureDevice;
+            using var reader = new WaveFileReader(captureDevice.FilePath);
+            WaveFormat = reader.WaveFormat;
+        }
+
+        public WaveFormat WaveFormat { get; set; }
+        public event EventHandler<WaveInEventArgs>? DataAvailable;
+        public event EventHandler<StoppedEventArgs>? RecordingStopped;
+
+        public void StartRecording()
+        {
+            _stop = false;
+            _thread = new Thread(Run) { IsBackground = true, Name = "Standin capture " + _device.ID };
+            _thread.Start();
+        }
+
+        public void StopRecording() => _stop = true;
+
+        private void Run()
+        {
+            using var reader = new WaveFileReader(_device.FilePath);
+            var clock = Stopwatch.StartNew();
+            long sentFrames = 0;
+            byte[] buffer = [];
+            while (!_stop)
+            {
+                Thread.Sleep(10);
+                long due = (long)(clock.Elapsed.TotalSeconds * WaveFormat.SampleRate) - sentFrames;
+                if (due <= 0) continue;
+                int bytes = (int)due * WaveFormat.BlockAlign;
+                if (buffer.Length < bytes) buffer = new byte[bytes * 2];
+                int read = reader.Read(buffer, 0, bytes);
+                Array.Clear(buffer, read, bytes - read);
+                if (_device.DataFlow == DataFlow.Capture && _device.AudioEndpointVolume.Mute)
+                    Array.Clear(buffer, 0, bytes);
+                sentFrames += due;
+                DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, bytes));
+            }
+            RecordingStopped?.Invoke(this, new StoppedEventArgs());
+        }
+
+        public void Dispose()
+        {
+            _stop = true;
+            if (_thread is { IsAlive: true } && _thread != Thread.CurrentThread) _thread.Join();
+        }
+    }
+}
+
+namespace NAudio.Wave
+{
+    public class WasapiLoopbackCapture(NAudio.CoreAudioApi.MMDevice captureDevice)
+        : NAudio.CoreAudioApi.WasapiCapture(captureDevice);
+}
+
+namespace NAudio.CoreAudioApi.Interfaces
+{
+    public interface IMMNotificationClient
+    {
+        void OnDeviceStateChanged(string deviceId, DeviceState newState);
+        void OnDeviceAdded(string pwstrDeviceId);
+        void OnDeviceRemoved(string deviceId);
+        void OnDefaultDeviceChanged(DataFlow flow, Role role, string defaultDeviceId);
+        void OnPropertyValueChanged(string pwstrDeviceId, PropertyKey key);
+    }
+}
