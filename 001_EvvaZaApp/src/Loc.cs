@@ -15,6 +15,8 @@ public sealed class Loc : INotifyPropertyChanged
     /// read its language, so one assignment to Lang switches every text.
     /// </summary>
     public static Loc I { get; } = new();
+    /// <summary>The program's name, the same in every language.</summary>
+    public const string AppName = "EvvaZa";
     /// <summary>
     /// Defaults to Russian until something assigns Lang. This field only ever holds "ru" or "en".
     /// </summary>

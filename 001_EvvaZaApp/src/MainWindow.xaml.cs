@@ -1,0 +1,425 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using EvvaZa.Core.Audio;
+using EvvaZa.Core.Output;
+using EvvaZa.Core.Recording;
+
+namespace EvvaZa.App;
+
+/// <summary>
+/// The main window: record, pause, mute, the name and folder of the recording, mode, quality and
+/// split. Every change goes to App.Settings and is saved at once.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private static AppSettings S => App.Settings;
+    private static RecordingEngine Engine => App.Engine;
+
+    private const int MaxRecentFolders = 10;
+
+    /// <summary>True while the constructor fills the controls, so that doesn't save.</summary>
+    private bool _loading = true;
+    private bool _shutdown;
+    private bool _hiddenHintShown;
+    /// <summary>Files of the last finished recording, for "Open folder".</summary>
+    private IReadOnlyList<string> _lastFiles = [];
+    private int _savedCount = -1;
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(50) };
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        Title = Loc.AppName;
+
+        chkKeepName.IsChecked = S.KeepName;
+        chkNameFromFolder.IsChecked = S.NameFromFolder;
+        txtName.Text = S.KeepName && S.KeptName.Length > 0 ? S.KeptName : NameForFolder(CurrentFolder);
+        cmbFolder.ItemsSource = S.RecentFolders;
+        cmbFolder.Text = CurrentFolder;
+        chkMixed.IsChecked = S.Mixed;
+        chkSeparate.IsChecked = S.Separate;
+        (S.Format switch
+        {
+            OutputFormat.Mp3High => rbMp3High,
+            OutputFormat.Mp3Medium => rbMp3Medium,
+            OutputFormat.Mp3Compact => rbCompact,
+            _ => rbWav,
+        }).IsChecked = true;
+        chkSplit.IsChecked = S.SplitEnabled;
+        (S.SplitMode == SplitMode.BySize ? rbSplitSize : rbSplitTime).IsChecked = true;
+        txtSplitMinutes.Text = S.SplitMinutes.ToString();
+        txtSplitSize.Text = S.SplitSize.ToString();
+        cmbSplitUnit.SelectedIndex = S.SplitSizeInGb ? 1 : 0;
+
+        _loading = false;
+
+        App.HotkeyPressed += OnHotkey;
+        App.Mute.Changed += OnMuteChanged;
+        Engine.RecordingFailed += OnRecordingFailed;
+        Loc.I.LanguageChanged += UpdateAll;
+        _timer.Tick += (_, _) => Tick();
+        _timer.Start();
+        UpdateAll();
+    }
+
+    private static string CurrentFolder => S.Folder.Length > 0 ? S.Folder : App.DefaultRecFolder;
+
+    // ---- запись ----
+
+    public void ToggleRecord()
+    {
+        if (Engine.IsRecording) { StopRecording(); return; }
+        if (!S.Mixed && !S.Separate) { Error(Loc.T("ErrNoMode")); return; }
+        if (Engine.SystemOff && Engine.MicOff) { Error(Loc.T("ErrBothOff")); return; }
+
+        string folder = CurrentFolder;
+        var options = new RecordingOptions
+        {
+            Folder = folder,
+            BaseName = FileNaming.Sanitize(txtName.Text),
+            Mixed = S.Mixed,
+            Separate = S.Separate,
+            Format = S.Format,
+            MicChannels = S.MicChannels,
+            Split = S.SplitEnabled ? S.SplitMode : SplitMode.None,
+            SplitEvery = TimeSpan.FromMinutes(Math.Max(1, S.SplitMinutes)),
+            SplitSizeBytes = (long)(S.SplitSize * (S.SplitSizeInGb ? 1L << 30 : 1L << 20)),
+            PartLabel = Loc.T("PartLabel"),
+            MixSuffix = Loc.T("SufMix"),
+            SystemSuffix = Loc.T("SufSys"),
+            MicSuffix = Loc.T("SufMic"),
+        };
+        try
+        {
+            Engine.StartRecording(options);
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
+        {
+            Error(Loc.F("ErrFolder", folder));
+            return;
+        }
+        catch (Exception ex)
+        {
+            Error(Loc.F("ErrStart", ex.Message));
+            return;
+        }
+        _savedCount = -1;
+        UpdateAll();
+    }
+
+    private void StopRecording()
+    {
+        string name = FileNaming.Sanitize(txtName.Text);
+        _lastFiles = Engine.StopRecording();
+        _savedCount = _lastFiles.Count;
+        RememberFolder(CurrentFolder, name);
+        if (S.KeepName) S.KeptName = txtName.Text;
+        else txtName.Text = NameForFolder(CurrentFolder);
+        App.SaveSettings();
+        UpdateAll();
+    }
+
+    public void TogglePause()
+    {
+        if (!Engine.IsRecording) return;
+        Engine.SetPaused(!Engine.IsPaused);
+        UpdateAll();
+    }
+
+    private void OnRecordingFailed(Exception ex) => Dispatcher.BeginInvoke(() =>
+    {
+        UpdateAll();
+        Error(Loc.F("ErrRecording", ex.Message));
+    });
+
+    private void OnHotkey(int id)
+    {
+        switch (id)
+        {
+            case App.HkMute: App.Mute.Toggle(); break;
+            case App.HkRecord: ToggleRecord(); break;
+            case App.HkPause: TogglePause(); break;
+        }
+    }
+
+    private void OnMuteChanged(bool muted) => Dispatcher.BeginInvoke(UpdateMute);
+
+    private void Record_Click(object sender, RoutedEventArgs e) => ToggleRecord();
+    private void Pause_Click(object sender, RoutedEventArgs e) => TogglePause();
+    private void Mute_Click(object sender, RoutedEventArgs e) => App.Mute.Toggle();
+
+    // ---- имя и папка ----
+
+    /// <summary>The name the field gets: the folder's last name where NameFromFolder is on, else the time.</summary>
+    private static string NameForFolder(string folder)
+    {
+        var recent = S.NameFromFolder ? FindRecent(folder) : null;
+        return recent?.LastName ?? FileNaming.Default(DateTime.Now);
+    }
+
+    private static RecentFolder? FindRecent(string folder) =>
+        S.RecentFolders.FirstOrDefault(r => string.Equals(r.Path, folder, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Puts the folder first among the recent ones, with the name last recorded there.</summary>
+    private void RememberFolder(string folder, string name)
+    {
+        var recent = FindRecent(folder) ?? new RecentFolder { Path = folder };
+        S.RecentFolders.Remove(recent);
+        recent.LastName = name;
+        S.RecentFolders.Insert(0, recent);
+        if (S.RecentFolders.Count > MaxRecentFolders) S.RecentFolders.RemoveRange(MaxRecentFolders, S.RecentFolders.Count - MaxRecentFolders);
+        cmbFolder.Items.Refresh();
+        cmbFolder.Text = folder;
+    }
+
+    private void ChooseFolder(string folder)
+    {
+        S.Folder = folder;
+        if (S.NameFromFolder && !Engine.IsRecording && FindRecent(folder)?.LastName is { } last) txtName.Text = last;
+        App.SaveSettings();
+        cmbFolder.Text = folder;
+        UpdateNameHint();
+    }
+
+    private void Name_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        if (_loading) return;
+        if (S.KeepName)
+        {
+            S.KeptName = txtName.Text;
+            App.SaveSettings();
+        }
+        UpdateNameHint();
+    }
+
+    private void ResetName_Click(object sender, RoutedEventArgs e)
+    {
+        if (!Engine.IsRecording) txtName.Text = FileNaming.Default(DateTime.Now);
+    }
+
+    private void KeepName_Click(object sender, RoutedEventArgs e)
+    {
+        S.KeepName = chkKeepName.IsChecked == true;
+        S.KeptName = S.KeepName ? txtName.Text : "";
+        App.SaveSettings();
+    }
+
+    private void NameFromFolder_Click(object sender, RoutedEventArgs e)
+    {
+        S.NameFromFolder = chkNameFromFolder.IsChecked == true;
+        App.SaveSettings();
+        if (S.NameFromFolder && !Engine.IsRecording && FindRecent(CurrentFolder)?.LastName is { } last) txtName.Text = last;
+    }
+
+    private void Folder_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (!_loading && cmbFolder.SelectedItem is RecentFolder recent) ChooseFolder(recent.Path);
+    }
+
+    private void Browse_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFolderDialog { Title = Loc.T("ChooseFolder") };
+        if (Directory.Exists(CurrentFolder)) dialog.InitialDirectory = CurrentFolder;
+        if (dialog.ShowDialog(this) == true) ChooseFolder(dialog.FolderName);
+    }
+
+    private void OpenFolder_Click(object sender, RoutedEventArgs e)
+    {
+        var saved = _lastFiles.Where(File.Exists).ToList();
+        if (saved.Count > 0 && ShellSelect.OpenAndSelect(saved)) return;
+        try
+        {
+            Directory.CreateDirectory(CurrentFolder);
+            Process.Start(new ProcessStartInfo(CurrentFolder) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            Error(Loc.F("ErrFolder", CurrentFolder) + "\n" + ex.Message);
+        }
+    }
+
+    // ---- режим, качество, разбивка ----
+
+    private void Mode_Click(object sender, RoutedEventArgs e)
+    {
+        S.Mixed = chkMixed.IsChecked == true;
+        S.Separate = chkSeparate.IsChecked == true;
+        App.SaveSettings();
+        UpdateNameHint();
+    }
+
+    private void Quality_Checked(object sender, RoutedEventArgs e)
+    {
+        if (_loading) return;
+        S.Format = rbMp3High.IsChecked == true ? OutputFormat.Mp3High
+            : rbMp3Medium.IsChecked == true ? OutputFormat.Mp3Medium
+            : rbCompact.IsChecked == true ? OutputFormat.Mp3Compact
+            : OutputFormat.Wav16;
+        App.SaveSettings();
+        UpdateAll();
+    }
+
+    private void Split_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_loading) return;
+        S.SplitEnabled = chkSplit.IsChecked == true;
+        S.SplitMode = rbSplitSize.IsChecked == true ? SplitMode.BySize : SplitMode.ByTime;
+        if (int.TryParse(txtSplitMinutes.Text, out int minutes) && minutes > 0) S.SplitMinutes = minutes;
+        if (double.TryParse(txtSplitSize.Text, out double size) && size > 0) S.SplitSize = size;
+        S.SplitSizeInGb = cmbSplitUnit.SelectedIndex == 1;
+        txtSplitMinutes.Text = S.SplitMinutes.ToString();
+        txtSplitSize.Text = S.SplitSize.ToString();
+        App.SaveSettings();
+        UpdateAll();
+    }
+
+    // ---- окна, язык ----
+
+    private void Settings_Click(object sender, RoutedEventArgs e)
+    {
+        new SettingsWindow { Owner = this }.ShowDialog();
+        UpdateAll();
+    }
+
+    private void About_Click(object sender, RoutedEventArgs e) => new AboutWindow { Owner = this }.ShowDialog();
+
+    private void Lang_Click(object sender, RoutedEventArgs e)
+    {
+        Loc.I.Lang = Loc.I.Lang == "ru" ? "en" : "ru";
+        S.Language = Loc.I.Lang;
+        App.SaveSettings();
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        if (_shutdown) return;
+        e.Cancel = true;
+        if (S.CloseToTray)
+        {
+            Hide();
+            if (!_hiddenHintShown) App.Current.Tray?.Balloon(Loc.T("TrayHidden"));
+            _hiddenHintShown = true;
+        }
+        else
+        {
+            // ExitApp closes this window, which can't happen inside its own Closing.
+            Dispatcher.BeginInvoke(() => App.Current.ExitApp());
+        }
+    }
+
+    /// <summary>Closes the window for real (App.ExitApp).</summary>
+    public void Shutdown()
+    {
+        _shutdown = true;
+        _timer.Stop();
+        App.HotkeyPressed -= OnHotkey;
+        App.Mute.Changed -= OnMuteChanged;
+        Engine.RecordingFailed -= OnRecordingFailed;
+        Loc.I.LanguageChanged -= UpdateAll;
+        Close();
+    }
+
+    private void Error(string text) => MessageBox.Show(this, text, Loc.AppName, MessageBoxButton.OK, MessageBoxImage.Warning);
+
+    // ---- отображение ----
+
+    private void Tick()
+    {
+        UpdateStatus();
+        App.Current.Tray?.Update(Engine.IsRecording, Engine.IsPaused, App.Mute.IsActive);
+    }
+
+    private void UpdateAll()
+    {
+        bool recording = Engine.IsRecording;
+        btnRecord.Content = Loc.T(recording ? "StopRec" : "StartRec");
+        btnPause.Content = Loc.T(Engine.IsPaused ? "Resume" : "Pause");
+        btnPause.IsEnabled = recording;
+        btnLang.Content = Loc.I.Lang == "ru" ? "EN" : "RU";
+        txtName.IsReadOnly = recording;
+        txtName.ToolTip = recording ? Loc.T("NameLocked") : null;
+        panelSplit.IsEnabled = S.SplitEnabled;
+
+        int kbps = S.Format.ApproxKbps(2);
+        int mbPerHour = kbps * 3600 / 8 / 1000;
+        txtQualityHint.Text = S.Format.IsWav() ? Loc.F("QualityHintWav", mbPerHour) : Loc.F("QualityHintMp3", kbps, mbPerHour);
+        string part = Loc.T("PartLabel");
+        txtSplitHint.Text = S.SplitEnabled
+            ? $"{Loc.T("SplitHint")} {FileNaming.Sanitize(txtName.Text)} {part}1, {part}2…"
+            : Loc.T("SplitOffHint");
+
+        UpdateStatus();
+        UpdateMute();
+        UpdateNameHint();
+    }
+
+    private void UpdateStatus()
+    {
+        if (Engine.IsRecording)
+        {
+            var elapsed = TimeSpan.FromSeconds(Engine.RecordedFrames / (double)AudioClock.SampleRate).ToString(@"hh\:mm\:ss");
+            string state = Engine.IsPaused ? Loc.T("Paused")
+                : S.SplitEnabled ? Loc.F("RecordingPart", Engine.CurrentPart) : Loc.T("Recording");
+            txtStatus.Text = $"{state} · {elapsed}";
+        }
+        else
+        {
+            txtStatus.Text = _savedCount >= 0 ? Loc.F("Saved", _savedCount) : Loc.T("Ready");
+        }
+        txtSources.Text = string.Join("\n", new[]
+        {
+            !Engine.SystemOff && !Engine.SystemTrack.IsActive ? Loc.T("SysMissing") : null,
+            !Engine.MicOff && !Engine.MicTrack.IsActive ? Loc.T("MicMissing") : null,
+        }.OfType<string>());
+        // Recording can end without this window (a failure, a hotkey): the buttons follow.
+        if ((string)btnRecord.Content != Loc.T(Engine.IsRecording ? "StopRec" : "StartRec")
+            || (string)btnPause.Content != Loc.T(Engine.IsPaused ? "Resume" : "Pause"))
+            UpdateAll();
+    }
+
+    private void UpdateMute()
+    {
+        bool muted = App.Mute.IsActive;
+        string key = S.HotkeyMute;
+        bool hasKey = key.Length > 0 && App.HotkeyOk.GetValueOrDefault(App.HkMute, true);
+        txtMuteTitle.Text = Loc.T(muted ? "MutedTitle" : "UnmutedTitle");
+        if (muted)
+        {
+            int count = App.Mute.GetStatus().Count(d => d.Muted);
+            txtMuteHint.Text = hasKey ? Loc.F("MutedHint", count, key) : Loc.F("MutedHintNoKey", count);
+        }
+        else
+        {
+            txtMuteHint.Text = hasKey ? Loc.F("UnmutedHint", key) : Loc.T("UnmutedHintNoKey");
+        }
+        if (key.Length > 0 && !hasKey) txtMuteHint.Text += " " + Loc.T("HkTakenShort");
+        btnMute.Content = Loc.T(muted ? "UnmuteBtn" : "MuteBtn");
+    }
+
+    /// <summary>Where the name is taken in the folder, says which name the recording will get.</summary>
+    private void UpdateNameHint()
+    {
+        string name = FileNaming.Sanitize(txtName.Text);
+        var suffixes = new List<string>();
+        if (S.Mixed) suffixes.Add(Loc.T("SufMix"));
+        if (S.Separate) { suffixes.Add(Loc.T("SufSys")); suffixes.Add(Loc.T("SufMic")); }
+        if (Engine.IsRecording || suffixes.Count == 0)
+        {
+            txtNameTaken.Visibility = Visibility.Collapsed;
+            return;
+        }
+        string? label = S.SplitEnabled ? Loc.T("PartLabel") : null;
+        string head = label is null ? name : $"{name} {label}1";
+        string first = Path.GetFileNameWithoutExtension(
+            FileNaming.BuildSet(CurrentFolder, name, label, 1, suffixes, S.Format.Extension())[0]);
+        string given = first[..^suffixes[0].Length];
+        txtNameTaken.Text = Loc.F("NameTakenHint", given);
+        txtNameTaken.Visibility = given == head ? Visibility.Collapsed : Visibility.Visible;
+    }
+}
