@@ -5,14 +5,19 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
 using EvvaZa.Core.Audio;
+using EvvaZa.Core.Dsp;
 using EvvaZa.Core.Output;
 using EvvaZa.Core.Recording;
+using EvvaZa.Core.Windows;
 
 namespace EvvaZa.App;
 
 /// <summary>
-/// The main window: record, pause, mute, the name and folder of the recording, mode, quality and
+/// The main window: record, pause, mute, the sound sources with their meters and gains, the
+/// microphone's processing and check, the name and folder of the recording, mode, quality and
 /// split. Every change goes to App.Settings and is saved at once.
 /// </summary>
 public partial class MainWindow : Window
@@ -30,6 +35,23 @@ public partial class MainWindow : Window
     private IReadOnlyList<string> _lastFiles = [];
     private int _savedCount = -1;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(50) };
+
+    /// <summary>An entry of a device list: null = the Windows default, CaptureSource.OffId = off.</summary>
+    private sealed record DeviceChoice(string? Id, string Text)
+    {
+        public override string ToString() => Text;
+    }
+
+    private readonly DeviceWatcher _devices;
+    private bool _fillingDevices;
+
+    private const int TestSeconds = 10;
+    private static readonly WaveFormat TapFormat = WaveFormat.CreateIeeeFloatWaveFormat(AudioClock.SampleRate, AudioClock.Channels);
+    /// <summary>The test take while it records; the engine thread fills it through MicTap.</summary>
+    private float[]? _take;
+    private int _takeFrames;
+    private bool _listening;
+    private WaveOutEvent? _player;
 
     public MainWindow()
     {
@@ -55,13 +77,30 @@ public partial class MainWindow : Window
         txtSplitMinutes.Text = S.SplitMinutes.ToString();
         txtSplitSize.Text = S.SplitSize.ToString();
         cmbSplitUnit.SelectedIndex = S.SplitSizeInGb ? 1 : 0;
+        foreach (var slider in new[] { sldSystemGain, sldMicGain }) { slider.Minimum = GainStage.MinDb; slider.Maximum = GainStage.MaxDb; }
+        sldSystemGain.Value = S.SystemGainDb;
+        sldMicGain.Value = S.MicGainDb;
+        chkAutoLevel.IsChecked = S.MicAutoLevel;
+        chkEcho.IsChecked = S.EchoCancellation;
+        (S.NoiseSuppression switch
+        {
+            NoiseSuppression.Low => rbNsLow,
+            NoiseSuppression.High => rbNsHigh,
+            _ => rbNsOff,
+        }).IsChecked = true;
+        FillDevices();
 
         _loading = false;
+
+        _devices = Mta.Run(() => new DeviceWatcher());
+        _devices.DevicesChanged += _ => Dispatcher.BeginInvoke(FillDevices);
+        _devices.DefaultChanged += _ => Dispatcher.BeginInvoke(FillDevices);
 
         App.HotkeyPressed += OnHotkey;
         App.Mute.Changed += OnMuteChanged;
         Engine.RecordingFailed += OnRecordingFailed;
         Loc.I.LanguageChanged += UpdateAll;
+        Loc.I.LanguageChanged += FillDevices;
         _timer.Tick += (_, _) => Tick();
         _timer.Start();
         UpdateAll();
@@ -152,6 +191,168 @@ public partial class MainWindow : Window
     private void Record_Click(object sender, RoutedEventArgs e) => ToggleRecord();
     private void Pause_Click(object sender, RoutedEventArgs e) => TogglePause();
     private void Mute_Click(object sender, RoutedEventArgs e) => App.Mute.Toggle();
+
+    // ---- источники ----
+
+    private void FillDevices()
+    {
+        _fillingDevices = true;
+        FillDevices(cmbSystem, DataFlow.Render, S.SystemDeviceId);
+        FillDevices(cmbMic, DataFlow.Capture, S.MicDeviceId);
+        _fillingDevices = false;
+    }
+
+    /// <summary>"Default: name", the active endpoints of that direction, and Off.</summary>
+    private static void FillDevices(ComboBox box, DataFlow flow, string? selected)
+    {
+        var items = Mta.Run(() =>
+        {
+            using var enumerator = new MMDeviceEnumerator();
+            string? defaultName = null;
+            try
+            {
+                using var device = enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia);
+                defaultName = device.FriendlyName;
+            }
+            catch { /* нет устройства по умолчанию */ }
+            var list = new List<DeviceChoice> { new(null, defaultName is null ? Loc.T("DefaultNone") : Loc.F("Default", defaultName)) };
+            foreach (var device in enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active))
+            {
+                list.Add(new(device.ID, device.FriendlyName));
+                device.Dispose();
+            }
+            return list;
+        });
+        // A chosen device that is gone now stays chosen, and says so.
+        if (selected is not null && selected != CaptureSource.OffId && items.All(i => i.Id != selected))
+            items.Add(new(selected, Loc.T("NoDevice")));
+        items.Add(new(CaptureSource.OffId, Loc.T("DeviceOff")));
+        box.ItemsSource = items;
+        box.SelectedItem = items.First(i => i.Id == selected);
+    }
+
+    private void Device_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loading || _fillingDevices || ((ComboBox)sender).SelectedItem is not DeviceChoice choice) return;
+        if (sender == cmbSystem)
+        {
+            S.SystemDeviceId = choice.Id;
+            Engine.SetSystemDevice(choice.Id);
+        }
+        else
+        {
+            S.MicDeviceId = choice.Id;
+            Engine.SetMicDevice(choice.Id);
+        }
+        App.SaveSettings();
+        UpdateAll();
+    }
+
+    private void Gain_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (_loading) return;
+        S.SystemGainDb = sldSystemGain.Value;
+        S.MicGainDb = sldMicGain.Value;
+        Engine.Processing.SystemGain.ManualDb = S.SystemGainDb;
+        Engine.Processing.MicGain.ManualDb = S.MicGainDb;
+        App.SaveSettings();
+        UpdateGains();
+    }
+
+    private void Processing_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_loading) return;
+        S.MicAutoLevel = chkAutoLevel.IsChecked == true;
+        S.EchoCancellation = chkEcho.IsChecked == true;
+        S.NoiseSuppression = rbNsHigh.IsChecked == true ? NoiseSuppression.High
+            : rbNsLow.IsChecked == true ? NoiseSuppression.Low : NoiseSuppression.Off;
+        Engine.Processing.MicGain.Auto = S.MicAutoLevel;
+        Engine.Processing.EchoCancellation = S.EchoCancellation;
+        Engine.Processing.NoiseSuppression = S.NoiseSuppression;
+        App.SaveSettings();
+        UpdateGains();
+    }
+
+    // ---- проверка ----
+
+    /// <summary>Records ten seconds of the processed microphone, then plays them; pressed again, stops.</summary>
+    private void Test_Click(object sender, RoutedEventArgs e)
+    {
+        bool busy = _take is not null || (_player is not null && !_listening);
+        StopCheck();
+        if (busy) return;
+        var take = new float[TestSeconds * AudioClock.SampleRate * AudioClock.Channels];
+        _take = take;
+        _takeFrames = 0;
+        Engine.MicTap = (mic, frames) =>
+        {
+            int n = Math.Min(frames, take.Length / 2 - _takeFrames);
+            Array.Copy(mic, 0, take, _takeFrames * 2, n * 2);
+            _takeFrames += n;
+        };
+        UpdateCheck();
+    }
+
+    /// <summary>Plays the processed microphone live until pressed again.</summary>
+    private void Listen_Click(object sender, RoutedEventArgs e)
+    {
+        bool was = _listening;
+        StopCheck();
+        if (was) return;
+        var live = new BufferedWaveProvider(TapFormat) { DiscardOnBufferOverflow = true, BufferDuration = TimeSpan.FromSeconds(1) };
+        Engine.MicTap = (mic, frames) =>
+        {
+            var bytes = new byte[frames * TapFormat.BlockAlign];
+            Buffer.BlockCopy(mic, 0, bytes, 0, bytes.Length);
+            live.AddSamples(bytes, 0, bytes.Length);
+        };
+        _listening = true;
+        Play(live);
+    }
+
+    /// <summary>Called by the timer: a finished test take starts playing.</summary>
+    private void CheckTake()
+    {
+        if (_take is not { } take || _takeFrames * 2 < take.Length) return;
+        Engine.MicTap = null;
+        _take = null;
+        var bytes = new byte[take.Length * sizeof(float)];
+        Buffer.BlockCopy(take, 0, bytes, 0, bytes.Length);
+        // ReadFully off: playback stops where the take ends.
+        var recorded = new BufferedWaveProvider(TapFormat) { BufferLength = bytes.Length, ReadFully = false };
+        recorded.AddSamples(bytes, 0, bytes.Length);
+        Play(recorded);
+    }
+
+    private void Play(IWaveProvider source)
+    {
+        var player = new WaveOutEvent();
+        player.PlaybackStopped += (_, _) => Dispatcher.BeginInvoke(() => { if (ReferenceEquals(_player, player)) StopCheck(); });
+        _player = player;
+        try
+        {
+            player.Init(source);
+            player.Play();
+        }
+        catch (Exception ex)
+        {
+            StopCheck();
+            Error(ex.Message);
+        }
+        UpdateCheck();
+    }
+
+    private void StopCheck()
+    {
+        Engine.MicTap = null;
+        _take = null;
+        _listening = false;
+        var player = _player;
+        _player = null;
+        player?.Stop();
+        player?.Dispose();
+        UpdateCheck();
+    }
 
     // ---- имя и папка ----
 
@@ -318,10 +519,13 @@ public partial class MainWindow : Window
     {
         _shutdown = true;
         _timer.Stop();
+        StopCheck();
+        _devices.Dispose();
         App.HotkeyPressed -= OnHotkey;
         App.Mute.Changed -= OnMuteChanged;
         Engine.RecordingFailed -= OnRecordingFailed;
         Loc.I.LanguageChanged -= UpdateAll;
+        Loc.I.LanguageChanged -= FillDevices;
         Close();
     }
 
@@ -331,6 +535,12 @@ public partial class MainWindow : Window
 
     private void Tick()
     {
+        var peaks = Engine.TakeOutputPeaks();
+        meterSystem.Push(Math.Max(peaks[0], peaks[1]));
+        meterMic.Push(Math.Max(peaks[2], peaks[3]));
+        if (S.MicAutoLevel) UpdateGains();
+        CheckTake();
+        if (_take is not null) UpdateCheck();
         UpdateStatus();
         App.Current.Tray?.Update(Engine.IsRecording, Engine.IsPaused, App.Mute.IsActive);
     }
@@ -357,6 +567,24 @@ public partial class MainWindow : Window
         UpdateStatus();
         UpdateMute();
         UpdateNameHint();
+        UpdateGains();
+        UpdateCheck();
+    }
+
+    private void UpdateGains()
+    {
+        static string Db(double db) => db <= GainStage.MinDb ? Loc.T("Off") : $"{db:+0;-0;0} dB";
+        txtSystemGain.Text = Db(S.SystemGainDb);
+        txtMicGain.Text = S.MicAutoLevel ? Loc.F("Auto", Engine.Processing.MicGain.CurrentDb) : Db(S.MicGainDb);
+        sldMicGain.IsEnabled = !S.MicAutoLevel;
+    }
+
+    private void UpdateCheck()
+    {
+        btnTest.Content = _take is not null
+            ? Loc.F("TestRecording", TestSeconds - _takeFrames / AudioClock.SampleRate)
+            : Loc.T(_player is not null && !_listening ? "TestPlaying" : "Test10");
+        btnListen.Content = Loc.T(_listening ? "ListenStop" : "Listen");
     }
 
     private void UpdateStatus()
@@ -372,8 +600,12 @@ public partial class MainWindow : Window
         {
             txtStatus.Text = _savedCount >= 0 ? Loc.F("Saved", _savedCount) : Loc.T("Ready");
         }
+        meterSystem.Dimmed = Engine.SystemOff;
+        meterMic.Dimmed = Engine.MicOff;
         txtSources.Text = string.Join("\n", new[]
         {
+            Engine.SystemOff && Engine.MicOff ? Loc.T("BothOff")
+                : Engine.SystemOff ? Loc.T("OnlyMic") : Engine.MicOff ? Loc.T("OnlySys") : null,
             !Engine.SystemOff && !Engine.SystemTrack.IsActive ? Loc.T("SysMissing") : null,
             !Engine.MicOff && !Engine.MicTrack.IsActive ? Loc.T("MicMissing") : null,
         }.OfType<string>());

@@ -16,7 +16,11 @@ namespace NAudio.CoreAudioApi
         {
             _device = captureDevice;
             using var reader = new WaveFileReader(captureDevice.FilePath);
-            WaveFormat = reader.WaveFormat;
+            var format = reader.WaveFormat;
+            // An extensible file is handed on as WASAPI does, as a WaveFormatExtensible (32-bit = float).
+            WaveFormat = format.Encoding == WaveFormatEncoding.Extensible
+                ? new WaveFormatExtensible(format.SampleRate, format.BitsPerSample, format.Channels)
+                : format;
         }
 
         public WaveFormat WaveFormat { get; set; }

@@ -105,6 +105,19 @@ public sealed class RecordingTests : IDisposable
     }
 
     [Fact]
+    public void Choosing_another_output_device_records_that_device()
+    {
+        var engine = StartEngine(Devices());
+        engine.SetSystemDevice("render-usb.wav");
+        Thread.Sleep(600);
+        var files = Record(engine, Options(OutputFormat.Wav16, mixed: false), 1.2);
+
+        var sys = ReadWav(files[0]);
+        Assert.InRange(Amplitude(sys, OtherSystemHz), 0.1, 1);
+        Assert.InRange(Amplitude(sys, SystemHz), 0, 0.01);
+    }
+
+    [Fact]
     public void Without_devices_it_records_silence()
     {
         var engine = StartEngine(NewFolder());

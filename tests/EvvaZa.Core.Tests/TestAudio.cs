@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using NAudio.Wave;
 
 namespace EvvaZa.Core.Tests;
@@ -16,23 +17,28 @@ internal static class TestAudio
     {
         using var writer = new WaveFileWriter(path, format);
         int frames = (int)(seconds * format.SampleRate);
-        for (int i = 0; i < frames; i++)
-        {
-            float v = amplitude * MathF.Sin((float)(2 * Math.PI * hz * i / format.SampleRate));
-            for (int c = 0; c < format.Channels; c++) writer.WriteSample(v);
-        }
+        var samples = new float[frames * format.Channels];
+        for (int i = 0; i < samples.Length; i++)
+            samples[i] = amplitude * MathF.Sin((float)(2 * Math.PI * hz * (i / format.Channels) / format.SampleRate));
+        // 32-bit files here are float; WriteSample would store an extensible one as integers.
+        if (format.BitsPerSample == 32) writer.Write(MemoryMarshal.AsBytes(samples.AsSpan()));
+        else writer.WriteSamples(samples, 0, samples.Length);
     }
 
-    /// <summary>A device folder with a 1 kHz mono 44.1 kHz PCM16 microphone and a 440 Hz stereo float output.</summary>
+    /// <summary>
+    /// A device folder with a 1 kHz mono 44.1 kHz PCM16 microphone and a 440 Hz output in the
+    /// extensible float format that shared-mode WASAPI delivers; another output plays 660 Hz.
+    /// </summary>
     public static string Devices(double seconds = 10)
     {
         string dir = NewFolder();
         WriteTone(Path.Combine(dir, "capture-mic.wav"), MicHz, new WaveFormat(44100, 16, 1), seconds);
-        WriteTone(Path.Combine(dir, "render-speakers.wav"), SystemHz, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), seconds);
+        WriteTone(Path.Combine(dir, "render-speakers.wav"), SystemHz, new WaveFormatExtensible(48000, 32, 2), seconds);
+        WriteTone(Path.Combine(dir, "render-usb.wav"), OtherSystemHz, new WaveFormatExtensible(48000, 32, 2), seconds);
         return dir;
     }
 
-    public const double MicHz = 1000, SystemHz = 440;
+    public const double MicHz = 1000, SystemHz = 440, OtherSystemHz = 660;
 
     /// <summary>The first channel of a WAV file.</summary>
     public static float[] ReadWav(string path) => ReadFirstChannel(new WaveFileReader(path));

@@ -89,7 +89,8 @@ public sealed class CaptureSource : IDisposable
                 _device = _deviceId is null ? enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia) : enumerator.GetDevice(_deviceId);
                 var capture = _kind == SourceKind.System ? new WasapiLoopbackCapture(_device) : new WasapiCapture(_device);
                 _capture = capture;
-                var format = capture.WaveFormat;
+                // Shared-mode WASAPI delivers WAVE_FORMAT_EXTENSIBLE; the converters take the plain tag.
+                var format = capture.WaveFormat.AsStandardWaveFormat();
                 _input = new BufferedWaveProvider(format) { ReadFully = false, DiscardOnBufferOverflow = true };
                 // Mono goes to both sides; of more channels the first two are kept.
                 _converted = format.Channels == AudioClock.Channels
