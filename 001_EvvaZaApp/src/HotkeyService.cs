@@ -4,7 +4,7 @@ using System.Windows.Interop;
 namespace EvvaZa.App;
 
 /// <summary>
-/// System-wide hotkeys (RegisterHotKey) on a message-only window of the UI thread.
+/// System-wide hotkeys (RegisterHotKey) on a hidden window of the UI thread.
 /// </summary>
 public sealed class HotkeyService : IDisposable
 {
@@ -16,14 +16,14 @@ public sealed class HotkeyService : IDisposable
 
     private const int WmHotkey = 0x0312;
     private const uint ModNoRepeat = 0x4000;
-    private static readonly nint HwndMessage = -3;
 
     private readonly HwndSource _window;
     private readonly HashSet<int> _registered = [];
 
     public HotkeyService()
     {
-        _window = new HwndSource(new HwndSourceParameters("EvvaZa hotkeys") { ParentWindow = HwndMessage });
+        // A hidden window (no styles, never shown) that receives WM_HOTKEY.
+        _window = new HwndSource(0, 0, 0, 0, 0, "EvvaZa hotkeys", 0);
         _window.AddHook(WndProc);
     }
 

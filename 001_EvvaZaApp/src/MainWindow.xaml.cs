@@ -517,6 +517,8 @@ public partial class MainWindow : Window
     /// <summary>Closes the window for real (App.ExitApp).</summary>
     public void Shutdown()
     {
+        // Stopped here, a recording still updates the recent folders and the name.
+        if (Engine.IsRecording) StopRecording();
         _shutdown = true;
         _timer.Stop();
         StopCheck();
