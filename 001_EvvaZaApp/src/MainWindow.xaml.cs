@@ -300,11 +300,14 @@ public partial class MainWindow : Window
         StopCheck();
         if (was) return;
         var live = new BufferedWaveProvider(TapFormat) { DiscardOnBufferOverflow = true, BufferDuration = TimeSpan.FromSeconds(1) };
+        // AddSamples copies, so one buffer serves every block of the engine thread.
+        byte[] bytes = [];
         Engine.MicTap = (mic, frames) =>
         {
-            var bytes = new byte[frames * TapFormat.BlockAlign];
-            Buffer.BlockCopy(mic, 0, bytes, 0, bytes.Length);
-            live.AddSamples(bytes, 0, bytes.Length);
+            int count = frames * TapFormat.BlockAlign;
+            if (bytes.Length < count) bytes = new byte[count];
+            Buffer.BlockCopy(mic, 0, bytes, 0, count);
+            live.AddSamples(bytes, 0, count);
         };
         _listening = true;
         Play(live);
@@ -378,10 +381,16 @@ public partial class MainWindow : Window
         cmbFolder.Text = folder;
     }
 
+    /// <summary>Where NameFromFolder is on, the name box takes the name last recorded in the folder.</summary>
+    private void UseFolderName(string folder)
+    {
+        if (S.NameFromFolder && !Engine.IsRecording && FindRecent(folder)?.LastName is { } last) txtName.Text = last;
+    }
+
     private void ChooseFolder(string folder)
     {
         S.Folder = folder;
-        if (S.NameFromFolder && !Engine.IsRecording && FindRecent(folder)?.LastName is { } last) txtName.Text = last;
+        UseFolderName(folder);
         App.SaveSettings();
         cmbFolder.Text = folder;
         UpdateNameHint();
@@ -414,7 +423,7 @@ public partial class MainWindow : Window
     {
         S.NameFromFolder = chkNameFromFolder.IsChecked == true;
         App.SaveSettings();
-        if (S.NameFromFolder && !Engine.IsRecording && FindRecent(CurrentFolder)?.LastName is { } last) txtName.Text = last;
+        UseFolderName(CurrentFolder);
     }
 
     private void Folder_SelectionChanged(object sender, SelectionChangedEventArgs e)
