@@ -226,6 +226,7 @@ public sealed class Loc : INotifyPropertyChanged
         ["Mono"] = ("Моно", "Mono"),
         ["Stereo"] = ("Стерео", "Stereo"),
         ["AutoCh"] = ("Авто", "Auto"),
+        ["Other"] = ("ПРОЧЕЕ", "OTHER"),
         ["CloseToTray"] = ("Крестик сворачивает в трей", "Close button minimizes to tray"),
         ["Autostart"] = ("Запускать вместе с Windows (в трее)", "Start with Windows (in tray)"),
 

@@ -33,6 +33,8 @@ public partial class MainWindow : Window
     private bool _hiddenHintShown;
     /// <summary>Files of the last finished recording, for "Open folder".</summary>
     private IReadOnlyList<string> _lastFiles = [];
+    /// <summary>The folder the current take writes to; the folder box may change meanwhile.</summary>
+    private string _takeFolder = "";
     private int _savedCount = -1;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(50) };
 
@@ -147,6 +149,7 @@ public partial class MainWindow : Window
             Error(Loc.F("ErrStart", ex.Message));
             return;
         }
+        _takeFolder = folder;
         _savedCount = -1;
         UpdateAll();
     }
@@ -155,8 +158,10 @@ public partial class MainWindow : Window
     {
         string name = FileNaming.Sanitize(txtName.Text);
         _lastFiles = Engine.StopRecording();
+        // A take stopped while paused leaves the engine paused, and Pause would read Resume.
+        Engine.SetPaused(false);
         _savedCount = _lastFiles.Count;
-        RememberFolder(CurrentFolder, name);
+        RememberFolder(_takeFolder, name);
         if (S.KeepName) S.KeptName = txtName.Text;
         else txtName.Text = NameForFolder(CurrentFolder);
         App.SaveSettings();
@@ -378,7 +383,7 @@ public partial class MainWindow : Window
         S.RecentFolders.Insert(0, recent);
         if (S.RecentFolders.Count > MaxRecentFolders) S.RecentFolders.RemoveRange(MaxRecentFolders, S.RecentFolders.Count - MaxRecentFolders);
         cmbFolder.Items.Refresh();
-        cmbFolder.Text = folder;
+        cmbFolder.Text = CurrentFolder;
     }
 
     /// <summary>Where NameFromFolder is on, the name box takes the name last recorded in the folder.</summary>
