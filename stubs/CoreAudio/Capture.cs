@@ -1,12 +1,14 @@
 // Stand-in for WASAPI capture (NAudio.Wasapi's WasapiCapture / WasapiLoopbackCapture), used off
 // Windows: capturing a device delivers its WAV file's samples in real time, in the file's own
-// format, then silence. A muted microphone delivers silence.
+// format, then silence. A muted microphone delivers silence. As a real device's clock drifts from
+// the system's, the environment variable STANDIN_AUDIO_CLOCK may set the devices' rate (0.99 = 1 % slow).
 using System.Diagnostics;
+using System.Globalization;
 using NAudio.Wave;
 
 namespace NAudio.CoreAudioApi
 {
-    public class WasapiCapture : IWaveIn
+    public class WasapiCapture : IDisposable
     {
         private readonly MMDevice _device;
         private Thread? _thread;
@@ -23,7 +25,7 @@ namespace NAudio.CoreAudioApi
                 : format;
         }
 
-        public WaveFormat WaveFormat { get; set; }
+        public WaveFormat WaveFormat { get; }
         public event EventHandler<WaveInEventArgs>? DataAvailable;
         public event EventHandler<StoppedEventArgs>? RecordingStopped;
 
@@ -40,12 +42,14 @@ namespace NAudio.CoreAudioApi
         {
             using var reader = new WaveFileReader(_device.FilePath);
             var clock = Stopwatch.StartNew();
+            double rate = double.TryParse(Environment.GetEnvironmentVariable("STANDIN_AUDIO_CLOCK"),
+                CultureInfo.InvariantCulture, out double r) ? r : 1;
             long sentFrames = 0;
             byte[] buffer = [];
             while (!_stop)
             {
                 Thread.Sleep(10);
-                long due = (long)(clock.Elapsed.TotalSeconds * WaveFormat.SampleRate) - sentFrames;
+                long due = (long)(clock.Elapsed.TotalSeconds * WaveFormat.SampleRate * rate) - sentFrames;
                 if (due <= 0) continue;
                 int bytes = (int)due * WaveFormat.BlockAlign;
                 if (buffer.Length < bytes) buffer = new byte[bytes * 2];

@@ -2,6 +2,8 @@
 // Its devices are the WAV files in the folder named by STANDIN_AUDIO_DEVICES: render*.wav are output
 // endpoints, capture*.wav microphones, the first of each in name order is the default and the file
 // name is the id. Without the variable there are no devices. Mute is kept per endpoint in memory.
+// A registered notification client hears of files added to or removed from the folder, and of a
+// new first file of a direction (its new default), as the folder is looked at every PollMs.
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
@@ -21,6 +23,8 @@ public struct PropertyKey { }
 public class MMDeviceEnumerator : IDisposable
 {
     private const int ElementNotFound = unchecked((int)0x80070490);
+    private const int PollMs = 100;
+    private volatile bool _watching;
 
     private static IEnumerable<MMDevice> All(DataFlow flow)
     {
@@ -43,10 +47,37 @@ public class MMDeviceEnumerator : IDisposable
     public MMDevice GetDevice(string id)
         => All(DataFlow.All).FirstOrDefault(d => d.ID == id) ?? throw new COMException("Element not found", ElementNotFound);
 
-    // The stand-in's devices are files that are read when asked for, so there is no change to report.
-    public int RegisterEndpointNotificationCallback(IMMNotificationClient client) => 0;
+    public int RegisterEndpointNotificationCallback(IMMNotificationClient client)
+    {
+        _watching = true;
+        new Thread(() =>
+        {
+            var flows = new[] { DataFlow.Render, DataFlow.Capture };
+            List<string>[] Ids() => flows.Select(f => All(f).Select(d => d.ID).ToList()).ToArray();
+            var known = Ids();
+            while (true)
+            {
+                Thread.Sleep(PollMs);
+                if (!_watching) return;
+                var now = Ids();
+                for (int i = 0; i < flows.Length; i++)
+                {
+                    foreach (string id in now[i].Except(known[i])) client.OnDeviceAdded(id);
+                    foreach (string id in known[i].Except(now[i])) client.OnDeviceRemoved(id);
+                    if (now[i].FirstOrDefault() != known[i].FirstOrDefault())
+                        client.OnDefaultDeviceChanged(flows[i], Role.Multimedia, now[i].FirstOrDefault() ?? "");
+                }
+                known = now;
+            }
+        }) { IsBackground = true, Name = "Standin device notifications" }.Start();
+        return 0;
+    }
 
-    public int UnregisterEndpointNotificationCallback(IMMNotificationClient client) => 0;
+    public int UnregisterEndpointNotificationCallback(IMMNotificationClient client)
+    {
+        _watching = false;
+        return 0;
+    }
 
     public void Dispose() { }
 }

@@ -5,7 +5,7 @@ using NAudio.Wave;
 
 namespace NAudio.Lame;
 
-public enum MPEGMode { Stereo = 0, JointStereo = 1, Mono = 3 }
+public enum MPEGMode { JointStereo = 1, Mono = 3 }
 
 /// <summary>The VBR presets; the value is LAME's VBR quality (0 best … 9 smallest).</summary>
 public enum LAMEPreset { V2 = 2, V5 = 5 }
@@ -49,8 +49,6 @@ public class LameMP3FileWriter : IDisposable
 
     public LameMP3FileWriter(Stream outStream, WaveFormat format, LameConfig config)
     {
-        if (format.Encoding != WaveFormatEncoding.IeeeFloat)
-            throw new ArgumentException("Only IEEE float input is supported.", nameof(format));
         _out = outStream;
         _start = outStream.Position;
         _channels = format.Channels;
@@ -68,7 +66,7 @@ public class LameMP3FileWriter : IDisposable
         else
         {
             lame_set_VBR(_lame, VbrOff);
-            lame_set_brate(_lame, config.BitRate ?? 128);
+            lame_set_brate(_lame, config.BitRate!.Value);
         }
         lame_set_bWriteVbrTag(_lame, _vbrTag ? 1 : 0);
         if (lame_init_params(_lame) < 0)
@@ -100,7 +98,7 @@ public class LameMP3FileWriter : IDisposable
         if (_lame == 0) return;
         int n = lame_encode_flush(_lame, _mp3, _mp3.Length);
         if (n > 0) _out.Write(_mp3, 0, n);
-        if (_vbrTag && _out.CanSeek)
+        if (_vbrTag)
         {
             // The first frame was a placeholder; the tag with the final counts goes in its place.
             var tag = new byte[2880];

@@ -14,7 +14,7 @@ public sealed class MuteControllerTests : IDisposable
     {
         _state = Path.Combine(_devices, "state", "mute-state.json");
         foreach (var name in new[] { "capture-a.wav", "capture-b.wav", "render-x.wav" })
-            WriteTone(Path.Combine(_devices, name), 440, new WaveFormat(48000, 16, 1), 0.1);
+            WriteTone(Path.Combine(_devices, name), new WaveFormat(48000, 16, 1), 0.1, 440);
         Environment.SetEnvironmentVariable("STANDIN_AUDIO_DEVICES", _devices);
         EndpointMute.Set("capture-a.wav", false);
         EndpointMute.Set("capture-b.wav", true);
@@ -36,6 +36,20 @@ public sealed class MuteControllerTests : IDisposable
         Assert.False(EndpointMute.Get("capture-a.wav"));
         Assert.True(EndpointMute.Get("capture-b.wav"));
         Assert.False(File.Exists(_state));
+    }
+
+    [Fact]
+    public void A_microphone_added_while_muted_is_muted_and_restored_on_unmute()
+    {
+        using var mute = new MuteController(_state);
+        mute.MuteAll();
+        string added = Path.Combine(_devices, "capture-c.wav");
+        WriteTone(added + ".tmp", new WaveFormat(48000, 16, 1), 0.1, 440);
+        File.Move(added + ".tmp", added);
+
+        Assert.True(SpinWait.SpinUntil(() => EndpointMute.Get("capture-c.wav"), 5000));
+        mute.UnmuteAll();
+        Assert.False(EndpointMute.Get("capture-c.wav"));
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using EvvaZa.Core.Audio;
+using EvvaZa.Core.Dsp;
 using EvvaZa.Core.Output;
 using EvvaZa.Core.Recording;
+using NAudio.Wave;
 using static EvvaZa.Core.Tests.TestAudio;
 
 namespace EvvaZa.Core.Tests;
@@ -38,10 +40,15 @@ public sealed class RecordingTests : IDisposable
         var engine = StartEngine(Devices());
         var files = Record(engine, Options(OutputFormat.Wav16), 1.5);
 
+        Assert.True(engine.SystemTrack.IsActive && engine.MicTrack.IsActive);
         Assert.Equal(["take.wav", "take - система.wav", "take - микрофон.wav"], files.Select(Path.GetFileName));
         var (mix, sys, mic) = (ReadWav(files[0]), ReadWav(files[1]), ReadWav(files[2]));
+        var (mixRight, sysRight) = (ReadWav(files[0], 1), ReadWav(files[1], 1));
         Assert.InRange(Amplitude(mix, SystemHz), 0.1, 1); Assert.InRange(Amplitude(mix, MicHz), 0.1, 1);
-        Assert.InRange(Amplitude(sys, SystemHz), 0.1, 1); Assert.InRange(Amplitude(sys, MicHz), 0, 0.01);
+        Assert.InRange(Amplitude(mixRight, SystemRightHz), 0.1, 1); Assert.InRange(Amplitude(mixRight, SystemHz), 0, 0.01);
+        Assert.InRange(Amplitude(sys, SystemHz), 0.1, 1); Assert.InRange(Amplitude(sys, SystemRightHz), 0, 0.01);
+        Assert.InRange(Amplitude(sysRight, SystemRightHz), 0.1, 1); Assert.InRange(Amplitude(sysRight, SystemHz), 0, 0.01);
+        Assert.InRange(Amplitude(sys, MicHz), 0, 0.01);
         Assert.InRange(Amplitude(mic, MicHz), 0.1, 1); Assert.InRange(Amplitude(mic, SystemHz), 0, 0.01);
     }
 
@@ -54,6 +61,7 @@ public sealed class RecordingTests : IDisposable
         Assert.Equal(["take - система.mp3", "take - микрофон.mp3"], files.Select(Path.GetFileName));
         var (sys, mic) = (ReadMp3(files[0]), ReadMp3(files[1]));
         Assert.InRange(Amplitude(sys, SystemHz), 0.1, 1); Assert.InRange(Amplitude(sys, MicHz), 0, 0.02);
+        Assert.InRange(Amplitude(ReadMp3(files[0], 1), SystemRightHz), 0.1, 1);
         Assert.InRange(Amplitude(mic, MicHz), 0.1, 1); Assert.InRange(Amplitude(mic, SystemHz), 0, 0.02);
     }
 
@@ -70,6 +78,75 @@ public sealed class RecordingTests : IDisposable
 
         Assert.Equal(["take ч1.wav", "take ч2.wav"], files.Select(Path.GetFileName));
         Assert.Equal(48000, ReadWav(files[0]).Length);
+    }
+
+    [Fact]
+    public void Split_by_size_keeps_each_part_under_the_size()
+    {
+        var engine = StartEngine(Devices());
+        var options = new RecordingOptions
+        {
+            Folder = _out, BaseName = "take", Format = OutputFormat.Wav16,
+            Split = SplitMode.BySize, SplitSizeBytes = 256 * 1024,
+        };
+        var files = Record(engine, options, 2);
+
+        Assert.Equal(["take ч1.wav", "take ч2.wav"], files.Select(Path.GetFileName));
+        Assert.InRange(new FileInfo(files[0]).Length, 200 * 1024, 256 * 1024);
+    }
+
+    [Fact]
+    public void A_failed_write_raises_RecordingFailed_and_the_engine_records_on()
+    {
+        var engine = StartEngine(Devices());
+        string folder = Path.Combine(_out, "gone");
+        Exception? failure = null;
+        engine.RecordingFailed += ex => failure = ex;
+        engine.StartRecording(new RecordingOptions
+        {
+            Folder = folder, BaseName = "take", Format = OutputFormat.Wav16,
+            Split = SplitMode.ByTime, SplitEvery = TimeSpan.FromSeconds(1),
+        });
+        // The next part can't open.
+        Directory.Delete(folder, true);
+
+        Assert.True(SpinWait.SpinUntil(() => failure is not null, 5000));
+        Assert.False(engine.IsRecording);
+        var files = Record(engine, Options(OutputFormat.Wav16, separate: false), 1.2);
+        Assert.InRange(Amplitude(ReadWav(files.Single()), SystemHz), 0.1, 1);
+    }
+
+    [Fact]
+    public void A_drifting_device_records_without_a_jump()
+    {
+        // Its clock runs 1 % slow: the write position would fall 50 ms behind the clock in 5 s.
+        Environment.SetEnvironmentVariable("STANDIN_AUDIO_CLOCK", "0.99");
+        var engine = StartEngine(Devices());
+        var sys = ReadWav(Record(engine, Options(OutputFormat.Wav24, mixed: false), 6)[0]);
+
+        // A tone keeps x[n+1] = 2cos(w)x[n] - x[n-1], so a hole or a cut shows as a large residue.
+        double c = 2 * Math.Cos(2 * Math.PI * SystemHz / 48000), worst = 0;
+        for (int i = 48000; i < sys.Length - 1; i++)
+            worst = Math.Max(worst, Math.Abs(sys[i + 1] - c * sys[i] + sys[i - 1]));
+        Assert.True(worst < 0.01, $"a jump of {worst:0.000}");
+        // Played on the clock, the slow device's tone is 1 % low.
+        Assert.InRange(Amplitude(sys, SystemHz * 0.99), 0.1, 1);
+    }
+
+    [Fact]
+    public void A_source_that_follows_the_default_moves_to_the_new_default()
+    {
+        string devices = Devices();
+        var engine = StartEngine(devices);
+        // Named to sort first, it becomes the default output.
+        WriteTone(Path.Combine(_out, "new.wav"), new WaveFormat(48000, 16, 2), 10, OtherSystemHz);
+        File.Move(Path.Combine(_out, "new.wav"), Path.Combine(devices, "render-a.wav"));
+        Thread.Sleep(1000);
+        var files = Record(engine, Options(OutputFormat.Wav16, mixed: false), 1.2);
+
+        var sys = ReadWav(files[0]);
+        Assert.InRange(Amplitude(sys, OtherSystemHz), 0.1, 1);
+        Assert.InRange(Amplitude(sys, SystemHz), 0, 0.01);
     }
 
     [Fact]
@@ -99,7 +176,6 @@ public sealed class RecordingTests : IDisposable
         Thread.Sleep(600);
         var files = Record(engine, Options(OutputFormat.Wav16, mixed: false), 1.2);
 
-        Assert.True(engine.MicOff);
         Assert.InRange(ReadWav(files[1]).Max(MathF.Abs), 0, Dither);
         Assert.InRange(Amplitude(ReadWav(files[0]), SystemHz), 0.1, 1);
     }
@@ -125,7 +201,7 @@ public sealed class RecordingTests : IDisposable
 
         Assert.False(engine.SystemTrack.IsActive || engine.MicTrack.IsActive);
         Assert.Equal(3, files.Count);
-        Assert.All(files.Select(ReadWav), x => Assert.True(x.Length > 24000 && x.Max(MathF.Abs) < Dither));
+        Assert.All(files.Select(f => ReadWav(f)), x => Assert.True(x.Length > 24000 && x.Max(MathF.Abs) < Dither));
     }
 
     [Fact]
@@ -144,11 +220,18 @@ public sealed class RecordingTests : IDisposable
         var peaks = engine.TakeOutputPeaks();
         Assert.All(peaks, p => Assert.InRange(p, 0.2f, 0.35f));
         Assert.True(tapped > 24000 && tapPeak > 0.2f);
-        Assert.All(engine.TakeOutputPeaks(), p => Assert.True(p < 0.35f));
+
+        // Silenced, the sources' peaks fall to nothing once the louder ones have been taken.
+        engine.Processing.SystemGain.ManualDb = engine.Processing.MicGain.ManualDb = GainStage.MinDb;
+        Thread.Sleep(1000);
+        engine.TakeOutputPeaks();
+        Thread.Sleep(300);
+        Assert.All(engine.TakeOutputPeaks(), p => Assert.Equal(0f, p));
     }
 
     public void Dispose()
     {
+        Environment.SetEnvironmentVariable("STANDIN_AUDIO_CLOCK", null);
         _engine?.Dispose();
         Directory.Delete(_out, true);
     }

@@ -225,7 +225,8 @@ public sealed class RecordingEngine : IDisposable
                 {
                     if (ReferenceEquals(_session, session)) _session = null;
                 }
-                session.Dispose();
+                // Files that can't be flushed either (a full disk, a lost drive) don't stop the close.
+                try { session.Dispose(); } catch { }
                 // Set after Dispose so that StopRecording, if it is waiting, returns only when the
                 // files are closed.
                 session.Closed.Set();
@@ -238,8 +239,11 @@ public sealed class RecordingEngine : IDisposable
         if (session.StopAt.HasValue && _position >= session.StopAt.Value)
         {
             lock (_lock) { if (ReferenceEquals(_session, session)) _session = null; }
-            session.Dispose();
+            Exception? error = null;
+            // The last of the take may fail to reach the disk; the session ends all the same.
+            try { session.Dispose(); } catch (Exception ex) { error = ex; }
             session.Closed.Set();
+            if (error != null) RecordingFailed?.Invoke(error);
         }
     }
 
