@@ -1,7 +1,8 @@
 // Stand-in for WASAPI capture (NAudio.Wasapi's WasapiCapture / WasapiLoopbackCapture), used off
 // Windows: capturing a device delivers its WAV file's samples in real time, in the file's own
-// format, then silence. A muted microphone delivers silence. As a real device's clock drifts from
-// the system's, the environment variable STANDIN_AUDIO_CLOCK may set the devices' rate (0.99 = 1 % slow).
+// format, then silence. A muted microphone delivers silence; a device whose file is removed stops.
+// As a real device's clock drifts from the system's, the environment variable STANDIN_AUDIO_CLOCK
+// may set the devices' rate (0.99 = 1 % slow).
 using System.Diagnostics;
 using System.Globalization;
 using NAudio.Wave;
@@ -49,6 +50,8 @@ namespace NAudio.CoreAudioApi
             while (!_stop)
             {
                 Thread.Sleep(10);
+                // A device whose file left the folder was unplugged: the capture stops with an error.
+                if (!File.Exists(_device.FilePath)) { RecordingStopped?.Invoke(this, new StoppedEventArgs(new IOException("Device removed"))); return; }
                 long due = (long)(clock.Elapsed.TotalSeconds * WaveFormat.SampleRate * rate) - sentFrames;
                 if (due <= 0) continue;
                 int bytes = (int)due * WaveFormat.BlockAlign;

@@ -181,6 +181,26 @@ public sealed class RecordingTests : IDisposable
     }
 
     [Fact]
+    public void An_unplugged_microphone_records_silence_and_records_again_when_plugged_back()
+    {
+        string devices = Devices(), mic = Path.Combine(devices, "capture-mic.wav"), away = Path.Combine(_out, "mic.wav");
+        var engine = StartEngine(devices);
+        engine.SetMicDevice("capture-mic.wav");
+        Thread.Sleep(600);
+        File.Move(mic, away);
+        Assert.True(SpinWait.SpinUntil(() => !engine.MicTrack.IsActive, 5000));
+        Thread.Sleep(600);
+        var unplugged = Record(engine, Options(OutputFormat.Wav16, mixed: false), 1.2);
+        File.Move(away, mic);
+        Assert.True(SpinWait.SpinUntil(() => engine.MicTrack.IsActive, 5000));
+        Thread.Sleep(600);
+        var pluggedBack = Record(engine, Options(OutputFormat.Wav16, mixed: false), 1.2);
+
+        Assert.InRange(ReadWav(unplugged[1]).Max(MathF.Abs), 0, Dither);
+        Assert.InRange(Amplitude(ReadWav(pluggedBack[1]), MicHz), 0.1, 1);
+    }
+
+    [Fact]
     public void Choosing_another_output_device_records_that_device()
     {
         var engine = StartEngine(Devices());

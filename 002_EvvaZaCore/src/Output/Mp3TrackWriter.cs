@@ -82,7 +82,7 @@ public sealed class Mp3TrackWriter : ITrackWriter
     public void Dispose()
     {
         // The LAME writer is disposed before the stream it writes into.
-        _lame.Dispose(); // сбрасывает LAME и дописывает финальный фрейм
-        _fs.Dispose();
+        try { _lame.Dispose(); } // сбрасывает LAME и дописывает финальный фрейм
+        finally { _fs.Dispose(); }
     }
 }

@@ -151,7 +151,8 @@ public sealed class WavTrackWriter : ITrackWriter
     public void Dispose()
     {
         // The final patch writes the exact sizes before closing.
-        UpdateHeader();
-        _fs.Dispose();
+        // The file is closed even when that last write fails.
+        try { UpdateHeader(); }
+        finally { _fs.Dispose(); }
     }
 }

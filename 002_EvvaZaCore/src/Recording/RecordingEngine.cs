@@ -392,10 +392,12 @@ public sealed class RecordingEngine : IDisposable
 
         private void CloseWriters()
         {
-            _mix?.Dispose();
-            _sys?.Dispose();
-            _mic?.Dispose();
+            // Every writer is closed even when one fails; the first error is passed on.
+            Exception? error = null;
+            foreach (var writer in Writers)
+                try { writer.Dispose(); } catch (Exception ex) { error ??= ex; }
             _mix = _sys = _mic = null;
+            if (error != null) throw error;
         }
 
         public void Dispose()
