@@ -37,6 +37,13 @@ public partial class MainWindow : Window
     private string _takeFolder = "";
     private int _savedCount = -1;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(50) };
+    private int _ticks;
+    /// <summary>The recorded microphone while it is muted in Windows and not by this program, else null.</summary>
+    private string? _extMutedId;
+    /// <summary>Since when the record button is held during a take; it stops the take after HoldToStop.</summary>
+    private DateTime? _holdStart;
+    private bool _stoppedByHold;
+    private static readonly TimeSpan HoldToStop = TimeSpan.FromSeconds(1);
 
     /// <summary>An entry of a device list: null = the Windows default, CaptureSource.OffId = off.</summary>
     private sealed record DeviceChoice(string? Id, string Text)
@@ -193,9 +200,20 @@ public partial class MainWindow : Window
 
     private void OnMuteChanged(bool muted) => Dispatcher.BeginInvoke(UpdateMute);
 
-    private void Record_Click(object sender, RoutedEventArgs e) => ToggleRecord();
+    /// <summary>A take runs on: from this button it stops only when held (Tick), and that release starts nothing.</summary>
+    private void Record_Click(object sender, RoutedEventArgs e)
+    {
+        if (!Engine.IsRecording && !_stoppedByHold) ToggleRecord();
+    }
+
     private void Pause_Click(object sender, RoutedEventArgs e) => TogglePause();
-    private void Mute_Click(object sender, RoutedEventArgs e) => App.Mute.Toggle();
+
+    private void Mute_Click(object sender, RoutedEventArgs e)
+    {
+        if (App.Mute.IsActive || _extMutedId is not { } id) { App.Mute.Toggle(); return; }
+        try { EndpointMute.Set(id, false); } catch { /* устройство пропало */ }
+        UpdateExternalMute();
+    }
 
     // ---- источники ----
 
@@ -399,6 +417,7 @@ public partial class MainWindow : Window
         App.SaveSettings();
         cmbFolder.Text = folder;
         UpdateNameHint();
+        UpdateInfo();
     }
 
     private void Name_TextChanged(object sender, TextChangedEventArgs e)
@@ -466,6 +485,7 @@ public partial class MainWindow : Window
         S.Separate = chkSeparate.IsChecked == true;
         App.SaveSettings();
         UpdateNameHint();
+        UpdateInfo();
     }
 
     private void Quality_Checked(object sender, RoutedEventArgs e)
@@ -559,12 +579,24 @@ public partial class MainWindow : Window
         if (_take is not null) UpdateCheck();
         UpdateStatus();
         App.Current.Tray?.Update(Engine.IsRecording, Engine.IsPaused, App.Mute.IsActive);
+        // From its button a take stops only when the button is held for HoldToStop.
+        if (!btnRecord.IsPressed) { _holdStart = null; _stoppedByHold = false; }
+        else if (Engine.IsRecording && DateTime.UtcNow - (_holdStart ??= DateTime.UtcNow) >= HoldToStop)
+        {
+            _stoppedByHold = true;
+            StopRecording();
+        }
+        // About once a second: a mute Windows sends no notice of, and the free space while recording.
+        if (++_ticks % 20 != 0) return;
+        UpdateExternalMute();
+        if (Engine.IsRecording) UpdateInfo();
     }
 
     private void UpdateAll()
     {
         bool recording = Engine.IsRecording;
         btnRecord.Content = Loc.T(recording ? "StopRec" : "StartRec");
+        btnRecord.ToolTip = recording ? Loc.T("StopRecHold") : null;
         btnPause.Content = Loc.T(Engine.IsPaused ? "Resume" : "Pause");
         btnPause.IsEnabled = recording;
         btnLang.Content = Loc.I.Lang == "ru" ? "EN" : "RU";
@@ -581,10 +613,38 @@ public partial class MainWindow : Window
             : Loc.T("SplitOffHint");
 
         UpdateStatus();
+        UpdateInfo();
         UpdateMute();
         UpdateNameHint();
         UpdateGains();
         UpdateCheck();
+    }
+
+    /// <summary>
+    /// The grey line under the status: the files a take writes at a time, the free space of the
+    /// folder's drive and the whole hours a take in this mode and quality still fits there.
+    /// </summary>
+    private void UpdateInfo()
+    {
+        int micChannels = S.MicChannels switch
+        {
+            MicChannelMode.Mono => 1,
+            MicChannelMode.Stereo => 2,
+            _ => Engine.MicCapture.NativeChannels >= 2 ? 2 : 1,
+        };
+        var channels = new List<int>();
+        if (S.Mixed) channels.Add(AudioClock.Channels);
+        if (S.Separate) channels.AddRange([AudioClock.Channels, micChannels]);
+        txtInfo.Text = Loc.F("FormatInfo", channels.Count);
+        if (channels.Count == 0) return;
+        try
+        {
+            long free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(CurrentFolder))!).AvailableFreeSpace;
+            double bytesPerHour = channels.Sum(c => S.Format.ApproxKbps(c)) * 1000 / 8.0 * 3600;
+            string size = free >= 1L << 30 ? $"{free / (double)(1L << 30):0.0} {Loc.T("GB")}" : $"{free >> 20} {Loc.T("MB")}";
+            txtInfo.Text += " · " + Loc.F("Free", size, (long)(free / bytesPerHour));
+        }
+        catch { /* диск не читается - без свободного места */ }
     }
 
     private void UpdateGains()
@@ -625,10 +685,38 @@ public partial class MainWindow : Window
             !Engine.SystemOff && !Engine.SystemTrack.IsActive ? Loc.T("SysMissing") : null,
             !Engine.MicOff && !Engine.MicTrack.IsActive ? Loc.T("MicMissing") : null,
         }.OfType<string>());
+        // Both sources on and active: how far apart they may sit, the larger of their offsets.
+        bool sync = txtSources.Text.Length == 0;
+        if (sync) txtSources.Text = Loc.F("SyncOk", Math.Max(Engine.SystemCapture.OffsetMs, Engine.MicCapture.OffsetMs));
+        txtSources.SetResourceReference(TextBlock.ForegroundProperty, sync ? "Ok" : "Warn");
         // Recording can end without this window (a failure, a hotkey): the buttons follow.
         if ((string)btnRecord.Content != Loc.T(Engine.IsRecording ? "StopRec" : "StartRec")
             || (string)btnPause.Content != Loc.T(Engine.IsPaused ? "Resume" : "Pause"))
             UpdateAll();
+    }
+
+    /// <summary>
+    /// Looks whether the microphone the engine records (the chosen one, or the default) is muted in
+    /// Windows while this program's mute is off; Windows sends no notice of it.
+    /// </summary>
+    private void UpdateExternalMute()
+    {
+        string? mic = S.MicDeviceId;
+        _extMutedId = App.Mute.IsActive || mic == CaptureSource.OffId ? null : Mta.Run(() =>
+        {
+            try
+            {
+                if (mic is null)
+                {
+                    using var enumerator = new MMDeviceEnumerator();
+                    using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
+                    mic = device.ID;
+                }
+                return EndpointMute.Get(mic) ? mic : null;
+            }
+            catch { return null; } // нет устройства
+        });
+        UpdateMute();
     }
 
     private void UpdateMute()
@@ -636,10 +724,22 @@ public partial class MainWindow : Window
         bool muted = App.Mute.IsActive;
         string key = S.HotkeyMute;
         bool hasKey = key.Length > 0 && App.HotkeyOk.GetValueOrDefault(App.HkMute, true);
+        var devices = App.Mute.GetStatus();
+        // Each microphone's state; set only when it changes, so an open tooltip stays.
+        string? states = devices.Count == 0 ? null
+            : string.Join("\n", devices.Select(d => $"{d.Name}: {Loc.T(d.Muted ? "Muted" : "Active")}"));
+        if ((string?)panelMute.ToolTip != states) panelMute.ToolTip = states;
+        if (!muted && _extMutedId is not null)
+        {
+            txtMuteTitle.Text = Loc.T("ExtMutedTitle");
+            txtMuteHint.Text = Loc.T("ExtMutedHint");
+            btnMute.Content = Loc.T("ExtUnmuteBtn");
+            return;
+        }
         txtMuteTitle.Text = Loc.T(muted ? "MutedTitle" : "UnmutedTitle");
         if (muted)
         {
-            int count = App.Mute.GetStatus().Count(d => d.Muted);
+            int count = devices.Count(d => d.Muted);
             txtMuteHint.Text = hasKey ? Loc.F("MutedHint", count, key) : Loc.F("MutedHintNoKey", count);
         }
         else

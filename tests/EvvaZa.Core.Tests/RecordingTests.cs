@@ -131,6 +131,8 @@ public sealed class RecordingTests : IDisposable
         Assert.True(worst < 0.01, $"a jump of {worst:0.000}");
         // Played on the clock, the slow device's tone is 1 % low.
         Assert.InRange(Amplitude(sys, SystemHz * 0.99), 0.1, 1);
+        // The sync figure settles at the 10 ms left alone plus 1 s of the 1 % drift.
+        Assert.InRange(engine.SystemCapture.OffsetMs, 15, 25);
     }
 
     [Fact]

@@ -69,6 +69,8 @@ public sealed class CaptureSource : IDisposable
     public bool IsOff => _deviceId == OffId;
     /// <summary>Channel count of the open device, 0 while none is open.</summary>
     public int NativeChannels { get; private set; }
+    /// <summary>How far the samples sit from where the clock puts them: the smoothed offset, in ms.</summary>
+    public double OffsetMs => Math.Abs(_offset) * 1000 / AudioClock.SampleRate;
 
     public void Start()
     {
