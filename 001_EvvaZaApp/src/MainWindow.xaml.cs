@@ -626,15 +626,9 @@ public partial class MainWindow : Window
     /// </summary>
     private void UpdateInfo()
     {
-        int micChannels = S.MicChannels switch
-        {
-            MicChannelMode.Mono => 1,
-            MicChannelMode.Stereo => 2,
-            _ => Engine.MicCapture.NativeChannels >= 2 ? 2 : 1,
-        };
         var channels = new List<int>();
         if (S.Mixed) channels.Add(AudioClock.Channels);
-        if (S.Separate) channels.AddRange([AudioClock.Channels, micChannels]);
+        if (S.Separate) channels.AddRange([AudioClock.Channels, Engine.MicTrackChannels(S.MicChannels)]);
         txtInfo.Text = Loc.F("FormatInfo", channels.Count);
         if (channels.Count == 0) return;
         try

@@ -119,17 +119,20 @@ public sealed class RecordingEngine : IDisposable
         _thread.Start();
     }
 
+    /// <summary>Channels of the microphone's track: as chosen, or in Auto as the open device has them.</summary>
+    public int MicTrackChannels(MicChannelMode mode) => mode switch
+    {
+        MicChannelMode.Mono => 1,
+        MicChannelMode.Stereo => 2,
+        _ => _micCapture.NativeChannels >= 2 ? 2 : 1, // «как есть»
+    };
+
     public void StartRecording(RecordingOptions options)
     {
         if (!options.Mixed && !options.Separate)
             throw new ArgumentException("Не выбран ни один режим записи.");
         Directory.CreateDirectory(options.Folder);
-        int micChannels = options.MicChannels switch
-        {
-            MicChannelMode.Mono => 1,
-            MicChannelMode.Stereo => 2,
-            _ => _micCapture.NativeChannels >= 2 ? 2 : 1, // «как есть»
-        };
+        int micChannels = MicTrackChannels(options.MicChannels);
         // Files are opened before the lock is taken, so file creation does not block the engine
         // thread while it reads _session.
         var session = new Session(options, micChannels);
