@@ -39,8 +39,16 @@ public sealed class WavTrackWriter : ITrackWriter
         // CreateNew throws if the file already exists, so an earlier take is never overwritten.
         // FileShare.Read lets other readers open the file while it grows.
         _fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 1 << 20);
-        WriteHeader();          // reserved space so in-place patching never moves data
-        _fs.Flush();
+        try
+        {
+            WriteHeader();          // reserved space so in-place patching never moves data
+            _fs.Flush();
+        }
+        catch
+        {
+            _fs.Dispose();
+            throw;
+        }
     }
 
     public string Path { get; }

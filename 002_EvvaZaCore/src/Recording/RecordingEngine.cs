@@ -273,7 +273,8 @@ public sealed class RecordingEngine : IDisposable
         if (s.Frames - s.LastSpaceCheck < AudioClock.SampleRate * 5) return; // раз в 5 секунд
         s.LastSpaceCheck = s.Frames;
         var root = Path.GetPathRoot(Path.GetFullPath(s.Options.Folder));
-        if (root == null || new DriveInfo(root).AvailableFreeSpace >= MinFreeBytes) return;
+        // DriveInfo refuses a network share's root (\\server\share), whose free space goes unchecked.
+        if (root == null || root.StartsWith(@"\\") || new DriveInfo(root).AvailableFreeSpace >= MinFreeBytes) return;
         // Caught in Process, which closes the session and raises RecordingFailed.
         throw new IOException("Недостаточно места на диске, запись остановлена.");
     }
