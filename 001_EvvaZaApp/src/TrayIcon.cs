@@ -84,6 +84,10 @@ public sealed class TrayIcon : IDisposable
         // icon.
         Loc.I.LanguageChanged -= Rebuild;
         _icon.Visible = false;
+        // The icon frees neither its menu nor the images it shows.
+        var menu = _icon.ContextMenuStrip;
         _icon.Dispose();
+        menu?.Dispose();
+        _normal.Dispose(); _rec.Dispose(); _mute.Dispose(); _recMute.Dispose();
     }
 }
