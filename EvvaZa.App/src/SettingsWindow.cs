@@ -35,11 +35,11 @@ public partial class SettingsWindow : Window
     // ---- горячие клавиши ----
     private void ShowHotkeys()
     {
-        // The number is the hotkey id used as the key in App.HotkeyOk. It must match the Tag of
-        // the matching text box and clear button in the XAML.
-        Bind(hkMute, errMute, S.HotkeyMute, 1);
-        Bind(hkRecord, errRecord, S.HotkeyRecord, 2);
-        Bind(hkPause, errPause, S.HotkeyPause, 3);
+        // The hotkey id is the key in App.HotkeyOk. Its number must match the Tag of the matching
+        // text box and clear button in the XAML.
+        Bind(hkMute, errMute, S.HotkeyMute, App.HkMute);
+        Bind(hkRecord, errRecord, S.HotkeyRecord, App.HkRecord);
+        Bind(hkPause, errPause, S.HotkeyPause, App.HkPause);
     }
 
     /// <summary>Обычная клавиша без Ctrl/Alt/Win: такое сочетание перехватит набор текста.</summary>
@@ -96,9 +96,9 @@ public partial class SettingsWindow : Window
     {
         switch (int.Parse((string)box.Tag))
         {
-            case 1: S.HotkeyMute = text; break;
-            case 2: S.HotkeyRecord = text; break;
-            case 3: S.HotkeyPause = text; break;
+            case App.HkMute: S.HotkeyMute = text; break;
+            case App.HkRecord: S.HotkeyRecord = text; break;
+            case App.HkPause: S.HotkeyPause = text; break;
         }
         App.SaveSettings();
         // Dropping focus runs Hk_LostFocus, which registers the new hotkey and refreshes the
@@ -110,9 +110,9 @@ public partial class SettingsWindow : Window
     {
         switch (int.Parse((string)((Button)sender).Tag))
         {
-            case 1: S.HotkeyMute = ""; break;
-            case 2: S.HotkeyRecord = ""; break;
-            case 3: S.HotkeyPause = ""; break;
+            case App.HkMute: S.HotkeyMute = ""; break;
+            case App.HkRecord: S.HotkeyRecord = ""; break;
+            case App.HkPause: S.HotkeyPause = ""; break;
         }
         App.SaveSettings();
         // The box may not have focus here, so registration and the display are refreshed directly.
