@@ -42,8 +42,7 @@ public sealed class Mp3TrackWriter : ITrackWriter
         _fs = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, 64 * 1024);
         try
         {
-            var format2 = WaveFormat.CreateIeeeFloatWaveFormat(AudioClock.SampleRate, channels);
-            _lame = new LameMP3FileWriter(_fs, format2, config);
+            _lame = new LameMP3FileWriter(_fs, WaveFormat.CreateIeeeFloatWaveFormat(AudioClock.SampleRate, channels), config);
         }
         catch
         {

@@ -105,7 +105,7 @@ public sealed class MuteController : IDisposable
             catch { }
             dev.Dispose();
         }
-        return (IReadOnlyList<(string, bool)>)list;
+        return list;
     });
 
     private static List<string> ActiveCaptureIds()
