@@ -46,8 +46,6 @@ public sealed class NoiseSuppressor
 
     public NoiseSuppression Mode { get; set; }
 
-    public NoiseSuppressor() { }
-
     public void Process(Span<float> stereo, int frames)
     {
         for (int i = 0; i < frames; i++)
@@ -99,8 +97,8 @@ public sealed class NoiseSuppressor
     {
         var mode = Mode;
         // The floors are 0.25 ≈ −12 dB (Low) and 0.056 ≈ −25 dB (High).
-        float oa = mode == NoiseSuppression.High ? 2f : 1f;    // noise over-estimation factor
-        float ob = mode == NoiseSuppression.High ? 0.056f : 0.25f;   // gain floor
+        float overEstimate = mode == NoiseSuppression.High ? 2f : 1f;
+        float gainFloor = mode == NoiseSuppression.High ? 0.056f : 0.25f;
         for (int k = 0; k < Bins; k++)
         {
             ref var a = ref _spec[0][k]; ref var b = ref _spec[1][k];
@@ -124,16 +122,16 @@ public sealed class NoiseSuppressor
             _noise[k] = q;
 
             // A minimum sits below the mean noise level, so it is scaled by 3 (6 in High).
-            float effN = _noise[k] * (3f * oa);
+            float effN = _noise[k] * (3f * overEstimate);
             float gamma = y / effN;
             // Decision-directed a-priori SNR: 0.98 from the previous frame's gain and SNR, 0.02
             // from the current excess.
             float xi = 0.98f * _gPrev[k] * _gPrev[k] * _gammaPrev[k] + 0.02f * MathF.Max(gamma - 1, 0);
-            float gg = MathF.Max(xi / (1 + xi), ob);
-            _gPrev[k] = gg; _gammaPrev[k] = gamma;
+            float gain = MathF.Max(xi / (1 + xi), gainFloor);
+            _gPrev[k] = gain; _gammaPrev[k] = gamma;
             // Off still updates every statistic, so switching on starts from a current noise
             // estimate, and the audio still passes through the STFT.
-            _gain[k] = mode == NoiseSuppression.Off ? 1f : gg;
+            _gain[k] = mode == NoiseSuppression.Off ? 1f : gain;
         }
         _primed = true;
 
