@@ -30,10 +30,8 @@ public sealed class GainStage
     public bool Auto { get; set; }
     public double CurrentDb => _curDb;
 
-    /// <summary>
-    /// @param stereo in-place stereo buffer
-    /// @param frames number of frames in stereo
-    /// </summary>
+    /// <param name="stereo">in-place stereo buffer</param>
+    /// <param name="frames">number of frames in stereo</param>
     public void Process(Span<float> stereo, int frames)
     {
         bool auto = Auto;

@@ -38,10 +38,11 @@ public sealed class ProcessingChain
     public bool MixLimiting => _mixLim.MinGain < 0.99f;
 
     /// <summary>
-    /// Processes one block in place. @param mix receives the level-corrected sum.
+    /// Processes one block in place.
     /// Signal flow: mic → AEC(ref = raw sys stem) → NS → GAIN → limit;
     /// sys → GAIN → delay(AEC + NS latency) → limit; mix = limited sum.
     /// </summary>
+    /// <param name="mix">receives the level-corrected sum.</param>
     public void Process(float[] sys, float[] mic, float[] mix, int frames)
     {
         // AsSpan throws if a buffer holds fewer than frames × 2 samples.
